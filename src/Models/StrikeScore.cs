@@ -6,6 +6,8 @@
  * every derived property at once. HyperMode is a plain field, so a change to it appears only once
  * Notify runs.
  */
+using System.Collections.Generic;
+using System.Linq;
 using TellaLor.Properties;
 using System.Windows;
 using System.Windows.Media;
@@ -24,6 +26,13 @@ namespace TellaLor.Models
         }
 
         public string Code { get; set; }
+        public string CodeHeader { get { return Code; } }
+        /// <summary>
+        /// The ping sound sets that DetailsPage.CacheSounds loads, and the trigger levels of the
+        /// popup's level slider, offered by the tile's combo boxes.
+        /// </summary>
+        public List<string> Sounds { get; } = new List<string> { "geiger", "snap", "chirp", "string" };
+        public List<int> Levels { get; } = Enumerable.Range(1, 10).ToList();
         /// <summary>
         /// A positive score gets an explicit plus sign: 3 gives "+3", -2 gives "-2" and 0 gives
         /// "0".

@@ -27,7 +27,7 @@ namespace TellaLor.Operations
         private string baseUrl = "";
         public ApiOperations()
         {
-            baseUrl = "https://live.service.example";
+            baseUrl = Properties.Settings.Default.ApiUrl;
         }
 
 

@@ -590,7 +590,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                hubConnection = new HubConnection("https://live.pricefeed.example/", "token=xyz");
+                hubConnection = new HubConnection(Settings.Default.HubUrl, "token=xyz");
                 hubProxy = hubConnection.CreateHubProxy("TellaLorHub");
                 hubConnection.Headers.Add("FJToken", "YOUR_HUB_TOKEN");
                 hubConnection.Headers.Add("FJTokenv2", Globals.LoggedInUser?.token);
@@ -1010,7 +1010,7 @@ namespace TellaLor.Pages
 
             Random rnd = new Random();
             var test = Globals.ActiveInstruments.Where(x => x.IsEnabled).ToList();
-            var itemIndex = rnd.Next(0, test.Count - 1);
+            var itemIndex = rnd.Next(0, test.Count);
             var item = test[itemIndex];
 
             var score = rnd.Next(-15, 15);
