@@ -18,7 +18,7 @@ namespace TellaLor.Pages
         private const double Step = 6;
         private const double MaxScore = 15;
         private const int MaxPoints = 1000;
-        private static readonly Brush[] Colors = { Brushes.Gold, Brushes.Aqua, Brushes.Orchid, Brushes.Orange, Brushes.White, Brushes.LightGreen };
+        private static readonly Brush[] Palette = { Brushes.Gold, Brushes.Aqua, Brushes.Orchid, Brushes.Orange, Brushes.White, Brushes.LightGreen };
         private readonly Dictionary<string, List<int>> series = new Dictionary<string, List<int>>();
 
         public UserControl1()
@@ -50,7 +50,7 @@ namespace TellaLor.Pages
             int colour = 0;
             foreach (var item in series)
             {
-                var brush = Colors[colour++ % Colors.Length];
+                var brush = Palette[colour++ % Palette.Length];
                 var shown = item.Value.Skip(Math.Max(0, item.Value.Count - fit)).ToList();
                 var line = new Polyline { Stroke = brush, StrokeThickness = 1.5 };
                 for (int i = 0; i < shown.Count; i++)
