@@ -40,6 +40,18 @@ namespace TellaLor.Common
         }
 
         /// <summary>
+        /// Clear raises Reset without OldItems, so its items are unsubscribed here first.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (T item in Items)
+            {
+                item.PropertyChanged -= item_PropertyChanged;
+            }
+            base.ClearItems();
+        }
+
+        /// <summary>
         /// Raising Reset re-enters the CollectionChanged handler, but Reset carries no NewItems or
         /// OldItems, so existing subscriptions are left as they are.
         /// </summary>

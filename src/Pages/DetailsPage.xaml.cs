@@ -318,13 +318,17 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Closes every open Popup window and clears the sticky service, so the next page starts
-        /// with no docked meters. Nothing in it awaits, so it finishes before the caller navigates.
+        /// Stops this page's connection checker and hub connection, closes every open Popup window
+        /// and clears the sticky service, so the next page alone receives updates and starts with
+        /// no docked meters. Nothing in it awaits, so it finishes before the caller navigates.
         /// </summary>
         private async void SwitchProfiles()
         {
             try
             {
+                ConnectionChecker.Stop();
+                hubConnection?.Dispose();
+
                 var windows = Application.Current.Windows;
                 foreach (Window window in windows)
                 {
@@ -429,12 +433,13 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Compares only the bottom and right edges with the virtual screen size. Top and left are
-        /// not checked.
+        /// Compares all four edges with the virtual screen, which spans every attached monitor.
         /// </summary>
         public bool IsOnScreen(double top, double left, double width, double height)
         {
-            if ((top + height) > System.Windows.SystemParameters.VirtualScreenHeight || (left + width) > System.Windows.SystemParameters.VirtualScreenWidth)
+            if (top < System.Windows.SystemParameters.VirtualScreenTop || left < System.Windows.SystemParameters.VirtualScreenLeft
+                || (top + height) > System.Windows.SystemParameters.VirtualScreenTop + System.Windows.SystemParameters.VirtualScreenHeight
+                || (left + width) > System.Windows.SystemParameters.VirtualScreenLeft + System.Windows.SystemParameters.VirtualScreenWidth)
                 return false;
             else
                 return true;
@@ -578,8 +583,8 @@ namespace TellaLor.Pages
 
         private void TabCategory_Loaded(object sender, RoutedEventArgs e)
         {
-            // Index 6 is the Active entry only when GetCategory returns exactly six categories.
-            tabCategory.SelectedIndex = 6;
+            // The Active entry is always the last one, after the server categories.
+            tabCategory.SelectedIndex = tabCategory.Items.Count - 1;
         }
 
         /// <summary>
@@ -675,8 +680,8 @@ namespace TellaLor.Pages
                 try
                 {
                     // The hub is dropped only when a ping is still waiting and more than 10
-                    // seconds old. Otherwise the send time is restarted before the new ping goes
-                    // out.
+                    // seconds old. A waiting ping keeps its send time, so it ages across ticks;
+                    // otherwise the send time is set before the new ping goes out.
                     if ((DateTime.UtcNow - RefreshDate).TotalSeconds > 10 && RefreshDate != DateTime.MinValue)
                     {
                         ShowConnected(false);
@@ -684,7 +689,7 @@ namespace TellaLor.Pages
 
                         return;
                     }
-                    else
+                    else if (RefreshDate == DateTime.MinValue)
                     {
                         RefreshDate = DateTime.UtcNow;
                     }
@@ -996,9 +1001,9 @@ namespace TellaLor.Pages
 
         /// <summary>
         /// Makes one random fake price update for an enabled instrument and passes it through
-        /// HubConnection_Received. Scores from -15 to 14 are possible. Zero builds no JSON and
-        /// sends nothing. A positive score goes into g with r fixed at 6; a negative one goes into
-        /// r as its absolute value with g at 0.
+        /// HubConnection_Received; with none enabled it does nothing. Scores from -15 to 14 are
+        /// possible. Zero builds no JSON and sends nothing. A positive score goes into g with r
+        /// fixed at 6; a negative one goes into r as its absolute value with g at 0.
         /// </summary>
         private void test_Click(object sender, RoutedEventArgs e)
         {
@@ -1010,6 +1015,8 @@ namespace TellaLor.Pages
 
             Random rnd = new Random();
             var test = Globals.ActiveInstruments.Where(x => x.IsEnabled).ToList();
+            if (test.Count == 0)
+                return;
             var itemIndex = rnd.Next(0, test.Count);
             var item = test[itemIndex];
 

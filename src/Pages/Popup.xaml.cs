@@ -158,7 +158,7 @@ namespace TellaLor.Pages
                 // handled. Docking links run both ways, so without it, starting window A would
                 // lead to its right neighbour B, and B's left link would lead straight back to A,
                 // forever.
-                if (windowsToUpdate.Exists(x => x.Contains(currentID)))
+                if (windowsToUpdate.Contains(currentID))
                 {
                     return;
                 }

@@ -205,6 +205,8 @@ namespace TellaLor.Pages
                 // From here every XAML binding, including CodeHeader, the bar heights,
                 // HyperModeVisibility and the settings lists, resolves against the StrikeScore.
                 this.DataContext = strikeScore;
+                // Removed first, so loading again on the same score keeps a single handler.
+                strikeScore.PropertyChanged -= StrikeScore_PropertyChanged;
                 strikeScore.PropertyChanged += StrikeScore_PropertyChanged;
                 strikeScore.Score = 0;
                 // The score and the converter both get the measured height; bar pixels are
@@ -727,10 +729,12 @@ namespace TellaLor.Pages
                             if (String.IsNullOrEmpty(obj.UserSelection.leftwindowid)
                                 && String.IsNullOrEmpty(obj.UserSelection.topwindowid)
                                 && String.IsNullOrEmpty(obj.UserSelection.rightwindowid)
-                                && String.IsNullOrEmpty(obj.UserSelection.bottomwindowid))
+                                && String.IsNullOrEmpty(obj.UserSelection.bottomwindowid)
+                                && obj.ScoreInfo != null)
                             {
                                 // Reached only for other instruments; one whose four links are all
-                                // empty no longer counts as attached.
+                                // empty no longer counts as attached. A deactivated one has no
+                                // score to unlock.
                                 obj.ScoreInfo.isLocked = false;
                             }
                         }

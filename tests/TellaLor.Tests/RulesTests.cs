@@ -46,7 +46,8 @@ namespace TellaLor.Tests
         public void An_item_change_resets_the_collection_until_the_item_is_removed()
         {
             var profile = new StrikeProfiles();
-            var profiles = new TrulyObservableCollection<StrikeProfiles> { profile };
+            var cleared = new StrikeProfiles();
+            var profiles = new TrulyObservableCollection<StrikeProfiles> { profile, cleared };
             var events = new List<string>();
             profiles.CollectionChanged += (s, e) => events.Add(e.Action.ToString());
             profiles.ItemPropertyChanged += (s, e) => events.Add(e.PropertyName + " of " + (s == profile));
@@ -55,8 +56,10 @@ namespace TellaLor.Tests
             Assert.Equal(new[] { "Reset", "IsDefault of True" }, events);
 
             profiles.Remove(profile);
+            profiles.Clear();
             events.Clear();
             profile.NotifyDefaultChanged();
+            cleared.NotifyDefaultChanged();
             Assert.Empty(events);
         }
 
