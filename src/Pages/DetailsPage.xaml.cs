@@ -122,7 +122,7 @@ namespace TellaLor.Pages
         }
 
         string MainPath = Globals.GetAppPath();
-        DetailsPageiewModel VM = new DetailsPageiewModel();
+        DetailsPageViewModel VM = new DetailsPageViewModel();
         /// <summary>
         /// Keys look like "geiger_2", filled by CacheSounds and looked up with pingsound plus
         /// GetSoundIndex.
@@ -771,7 +771,7 @@ namespace TellaLor.Pages
                             instrument.ScoreInfo.Score = item.g;
                             strike = String.Format(strike, item.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Green", item.g);
 
-                            UserControl1 chart = this.FindElementByName<UserControl1>(tabCategory, "chartView");
+                            ScoreChart chart = this.FindElementByName<ScoreChart>(tabCategory, "chartView");
                             if (chart != null)
                             {
                                 chart.AddPoint(item.i, item.g);
@@ -803,7 +803,7 @@ namespace TellaLor.Pages
                             instrument.ScoreInfo.Score = item.r * -1;
                             strike = String.Format(strike, item.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Red", item.r);
 
-                            var chart = this.FindElementByName<UserControl1>(tabCategory, "chartView");
+                            var chart = this.FindElementByName<ScoreChart>(tabCategory, "chartView");
                             if (chart != null)
                             {
                                 chart.AddPoint(item.i, (item.r * -1));

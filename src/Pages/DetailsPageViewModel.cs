@@ -7,7 +7,7 @@ using System.Windows;
 
 namespace TellaLor.Pages
 {
-    class DetailsPageiewModel : INotifyPropertyChanged
+    class DetailsPageViewModel : INotifyPropertyChanged
     {
         #region Properties
         public event PropertyChangedEventHandler PropertyChanged;

@@ -13,7 +13,7 @@ using System.Windows.Shapes;
 
 namespace TellaLor.Pages
 {
-    public partial class UserControl1 : UserControl
+    public partial class ScoreChart : UserControl
     {
         private const double Step = 6;
         private const double MaxScore = 15;
@@ -21,7 +21,7 @@ namespace TellaLor.Pages
         private static readonly Brush[] Palette = { Brushes.Gold, Brushes.Aqua, Brushes.Orchid, Brushes.Orange, Brushes.White, Brushes.LightGreen };
         private readonly Dictionary<string, List<int>> series = new Dictionary<string, List<int>>();
 
-        public UserControl1()
+        public ScoreChart()
         {
             InitializeComponent();
         }
