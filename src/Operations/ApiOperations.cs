@@ -174,7 +174,7 @@ namespace TellaLor.Operations
         /// the three Visibility properties are sent along with the name, colours and IsDefault. The
         /// boolean reply is returned.
         /// </summary>
-        public async Task<bool> SaveWorpspace(StrikeProfiles newProfile)
+        public async Task<bool> SaveWorkspace(StrikeProfiles newProfile)
         {
             var uri = baseUrl + "/fjapps/strike/SaveWorkspace";
             var json = JsonConvert.SerializeObject(newProfile);
@@ -187,7 +187,7 @@ namespace TellaLor.Operations
             }
         }
         /// <summary>
-        /// Same request shape as SaveWorpspace, sent to the SaveAsWorkspace path. The result is the
+        /// Same request shape as SaveWorkspace, sent to the SaveAsWorkspace path. The result is the
         /// boolean in the reply body.
         /// </summary>
         public async Task<bool> SaveAsWorkspace(StrikeProfiles newProfile)

@@ -63,7 +63,7 @@ namespace TellaLor.Pages
                     StrikeProfiles profile = new StrikeProfiles();
                     profile.Name = this.Name.Text;
                     Operations.ApiOperations operations = new Operations.ApiOperations();
-                    var success = await operations.SaveWorpspace(profile);
+                    var success = await operations.SaveWorkspace(profile);
                     if(success)
                     {
                         this.Close();
@@ -75,7 +75,7 @@ namespace TellaLor.Pages
                     // so that object holds the new name whatever the server returns.
                     Profile.Name = this.Name.Text;
                     Operations.ApiOperations operations = new Operations.ApiOperations();
-                    var success = await operations.SaveWorpspace(Profile);
+                    var success = await operations.SaveWorkspace(Profile);
                     if (success)
                     {
                         this.Close();
@@ -86,7 +86,7 @@ namespace TellaLor.Pages
                     StrikeProfiles profile = new StrikeProfiles();
                     profile.Name = this.Name.Text;
                     // SaveAs sends a new profile with the typed name and the source workspace's
-                    // StrikeProfileID, and goes through SaveAsWorkspace rather than SaveWorpspace.
+                    // StrikeProfileID, and goes through SaveAsWorkspace rather than SaveWorkspace.
                     profile.StrikeProfileID = Profile.StrikeProfileID;
                     Operations.ApiOperations operations = new Operations.ApiOperations();
                     var success = await operations.SaveAsWorkspace(profile);

@@ -3,7 +3,7 @@
  * and keeps its controls in step with the instrument's saved user selection. On load it looks the
  * instrument up through Globals, copies stored choices into the controls with LoadSettings, and
  * swaps its DataContext to the instrument's StrikeScore, so the bars bind to score heights. Every
- * user edit funnels through UpdateInstruement, which reads all controls back into the
+ * user edit funnels through UpdateInstrument, which reads all controls back into the
  * UserSelection and sends it with ApiOperations.AddInstrument. A DispatcherTimer restarted on each
  * Score change zeroes the bars after five idle seconds, and HeightConverter scales bar values to
  * the control's measured height.
@@ -321,7 +321,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
             catch (Exception ex)
             {
@@ -338,7 +338,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
                 Window wind = GetPopupWindow(this.CodeID);
                 // Popup names both the window type in the pattern and the checkbox field in
                 // IsChecked.
@@ -382,7 +382,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
                 if(Active.IsChecked == false)
                 {
                     // Runs after the save, so it sees active false and hides the bars.
@@ -417,7 +417,7 @@ namespace TellaLor.Pages
 
             if (comboBox.IsMouseCaptureWithin || comboBox.IsKeyboardFocused)
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
             
         }
@@ -444,7 +444,7 @@ namespace TellaLor.Pages
         /// and the other hypermode editor is set to match. Returns the AddInstrument result, or
         /// false when the instrument isn't found or anything throws.
         /// </summary>
-        private async Task<bool> UpdateInstruement(bool useSliderForLevels = false)
+        private async Task<bool> UpdateInstrument(bool useSliderForLevels = false)
         {
             try
             {
@@ -668,7 +668,7 @@ namespace TellaLor.Pages
 
             if (comboBox.IsMouseCaptureWithin || comboBox.IsKeyboardFocused)
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
 
         }
@@ -682,7 +682,7 @@ namespace TellaLor.Pages
             var slider = e.OriginalSource as Slider;
             if (slider.IsMouseCaptureWithin || slider.IsKeyboardFocused)
             {
-                await UpdateInstruement(true);
+                await UpdateInstrument(true);
             }
         }
 
@@ -759,7 +759,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement(true);
+                await UpdateInstrument(true);
                 var hypermodeChecked = tgHyperMode.IsChecked.GetValueOrDefault();
             }
             catch (Exception ex)
@@ -769,14 +769,14 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Saves with the checkbox and combo as the source; UpdateInstruement then sets the HP
+        /// Saves with the checkbox and combo as the source; UpdateInstrument then sets the HP
         /// toggle to match.
         /// </summary>
         private async void Hypermode_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-               await UpdateInstruement();
+               await UpdateInstrument();
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace TellaLor.Tests
         private async Task<StrikeProfiles> NewWorkspace(string name)
         {
             await server.SignIn();
-            Assert.True(await api.SaveWorpspace(new StrikeProfiles { Name = name }));
+            Assert.True(await api.SaveWorkspace(new StrikeProfiles { Name = name }));
             var workspace = (await api.GetStrikeProfiles()).Single(x => x.Name == name);
             Globals.CurrentProfileID = workspace.StrikeProfileID;
             return workspace;
@@ -76,7 +76,7 @@ namespace TellaLor.Tests
 
             var workspace = await NewWorkspace("Morning");
             workspace.Name = "Evening";
-            Assert.True(await api.SaveWorpspace(workspace));
+            Assert.True(await api.SaveWorkspace(workspace));
             Assert.Single(await api.GetStrikeProfiles(), x => x.Name == "Evening" && x.StrikeProfileID == workspace.StrikeProfileID);
 
             await api.SetDefaultProfile(workspace);
