@@ -122,7 +122,7 @@ namespace TellaLor.Pages
             }
         }
 
-        private async void Hyperlink_Click(object sender, RoutedEventArgs e)
+        private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -148,7 +148,7 @@ namespace TellaLor.Pages
             }
         }
 
-        private void Hyperlink_Click_1(object sender, RoutedEventArgs e)
+        private void BackToLogin_Click(object sender, RoutedEventArgs e)
         {
             // Clears the code and both new-password boxes so they are empty the next time the
             // reset panel opens.
@@ -171,7 +171,7 @@ namespace TellaLor.Pages
                 }
 
                 Operations.ApiOperations operations = new Operations.ApiOperations();
-                // Sends the username from the login box, the same value Hyperlink_Click copied
+                // Sends the username from the login box, the same value ForgotPassword_Click copied
                 // into the read-only box. OK returns to the login panel and Unauthorized reports a
                 // bad or expired code. Any other status shows no message and leaves the reset
                 // panel open.

@@ -221,9 +221,9 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Null means look the instrument up again, which is how Button_Click calls it. Controls
-        /// are filled only for an active selection, so an inactive instrument keeps whatever the
-        /// controls already show.
+        /// Null means look the instrument up again, which is how btnSettings_Click calls it.
+        /// Controls are filled only for an active selection, so an inactive instrument keeps
+        /// whatever the controls already show.
         /// </summary>
         private void LoadSettings(StrikeInstruments objStrike)
         {
@@ -246,7 +246,7 @@ namespace TellaLor.Pages
                 // keeping both level editors in step.
                 cbLevels.SelectedValue = objStrike.UserSelection.triggerlevel;
                 cbSounds.SelectedValue = objStrike.UserSelection.pingsound;
-                volumeSlider.Value = objStrike.UserSelection.triggerlevel;
+                levelSlider.Value = objStrike.UserSelection.triggerlevel;
                 tgHyperMode.IsChecked = objStrike.UserSelection.hypermode;
                 Hypermode.IsChecked = objStrike.UserSelection.hypermode;
                 // Only a true hypermode is pushed to the score here; a saved false leaves
@@ -283,7 +283,7 @@ namespace TellaLor.Pages
         /// Gear toggle: the first click refreshes the controls from saved state and swaps the bars
         /// for the settings panel, the second swaps back.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnSettings_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -440,7 +440,7 @@ namespace TellaLor.Pages
 
         /// <summary>
         /// useSliderForLevels picks the source editors: false reads hypermode from the Hypermode
-        /// checkbox and the level from cbLevels, true reads them from tgHyperMode and volumeSlider,
+        /// checkbox and the level from cbLevels, true reads them from tgHyperMode and levelSlider,
         /// and the other hypermode editor is set to match. Returns the AddInstrument result, or
         /// false when the instrument isn't found or anything throws.
         /// </summary>
@@ -492,7 +492,7 @@ namespace TellaLor.Pages
                     {
                         // The slider snaps to whole ticks from 1 to 10, so the conversion is
                         // exact; 3.0 saves 3.
-                        objStrike.UserSelection.triggerlevel = Convert.ToInt32(volumeSlider.Value);
+                        objStrike.UserSelection.triggerlevel = Convert.ToInt32(levelSlider.Value);
                     }
                     // While a popup for this code is open, its current size and position are saved
                     // too, so the next open restores them.
@@ -677,7 +677,7 @@ namespace TellaLor.Pages
         /// Saves with the slider as the level source and the HP toggle as the hypermode source; the
         /// guard ignores the value LoadSettings assigns.
         /// </summary>
-        private async void volumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private async void levelSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             var slider = e.OriginalSource as Slider;
             if (slider.IsMouseCaptureWithin || slider.IsKeyboardFocused)
@@ -755,7 +755,7 @@ namespace TellaLor.Pages
         /// Wired to Click, so it runs on both check and uncheck and saves with the popup editors as
         /// the source.
         /// </summary>
-        private async void ToggleButton_Checked(object sender, RoutedEventArgs e)
+        private async void tgHyperMode_Click(object sender, RoutedEventArgs e)
         {
             try
             {
