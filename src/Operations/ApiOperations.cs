@@ -43,27 +43,27 @@ namespace TellaLor.Operations
             {
                 var uri = baseUrl + "/fjapps/strike/login";
 
-                var ras = new
+                var request = new
                 {
                     username = username,
                     password = password,
                     deviceID = deviceID
                 };
-                var json = JsonConvert.SerializeObject(ras);
+                var json = JsonConvert.SerializeObject(request);
                 using (var client = new HttpClient())
                 {
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     var response = await client.PostAsync(uri, content);
                     // The body is read before the status check so that the text of a failure reply
                     // can become the exception message.
-                    var mm = await response.Content.ReadAsStringAsync();
+                    var reply = await response.Content.ReadAsStringAsync();
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        return JsonConvert.DeserializeObject<User>(mm);
+                        return JsonConvert.DeserializeObject<User>(reply);
                     }
                     else
                     {
-                        throw (new Exception(mm));
+                        throw (new Exception(reply));
                     }
                 }
             }
@@ -80,23 +80,23 @@ namespace TellaLor.Operations
             {
                 var uri = baseUrl + "/fjapps/strike/requestpasswordcode";
 
-                var ras = new
+                var request = new
                 {
                     username = username                   
                 };
-                var json = JsonConvert.SerializeObject(ras);
+                var json = JsonConvert.SerializeObject(request);
                 using (var client = new HttpClient())
                 {
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     var response = await client.PostAsync(uri, content);
-                    var mm = await response.Content.ReadAsStringAsync();
+                    var reply = await response.Content.ReadAsStringAsync();
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         return true;
                     }
                     else
                     {
-                        throw (new Exception(mm));
+                        throw (new Exception(reply));
                     }
                 }
             }
@@ -108,18 +108,18 @@ namespace TellaLor.Operations
         {
             var uri = baseUrl + "/fjapps/strike/updatepassword";
 
-            var ras = new
+            var request = new
             {
                 username = username,
                 password = password,
                 code = code
             };
-            var json = JsonConvert.SerializeObject(ras);
+            var json = JsonConvert.SerializeObject(request);
             using (var client = new HttpClient())
             {
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(uri, content);
-                var mm = await response.Content.ReadAsStringAsync();
+                var reply = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     return response.StatusCode;
@@ -130,7 +130,7 @@ namespace TellaLor.Operations
                 }
                 else
                 {
-                    throw (new Exception(mm));
+                    throw (new Exception(reply));
                 }
             }
         }
@@ -149,8 +149,8 @@ namespace TellaLor.Operations
             using (var client = new HttpClient() { DefaultRequestHeaders = { { "token", Globals.LoggedInUser.token } } })
             {
                 var res = await client.PostAsync(uri, null);
-                var mm = await res.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<List<StrikeProfiles>>(mm);
+                var reply = await res.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<List<StrikeProfiles>>(reply);
             }
         }
         /// <summary>
@@ -165,8 +165,8 @@ namespace TellaLor.Operations
             {
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(uri, content);
-                var mm = await response.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<bool>(mm);
+                var reply = await response.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<bool>(reply);
             }
         }
         /// <summary>
@@ -182,8 +182,8 @@ namespace TellaLor.Operations
             {
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(uri, content);
-                var mm = await response.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<bool>(mm);
+                var reply = await response.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<bool>(reply);
             }
         }
         /// <summary>
@@ -198,8 +198,8 @@ namespace TellaLor.Operations
             {
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(uri, content);
-                var mm = await response.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<bool>(mm);
+                var reply = await response.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<bool>(reply);
             }
         }
         /// <summary>
@@ -214,8 +214,8 @@ namespace TellaLor.Operations
             {
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(uri, content);
-                var mm = await response.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<bool>(mm);
+                var reply = await response.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<bool>(reply);
             }
         }
         /// <summary>
@@ -232,7 +232,7 @@ namespace TellaLor.Operations
                 {
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     var response = await client.PostAsync(uri, content);
-                    var mm = await response.Content.ReadAsStringAsync();
+                    var reply = await response.Content.ReadAsStringAsync();
                     return true;
                 }
 
@@ -254,8 +254,8 @@ namespace TellaLor.Operations
             using (var client = new HttpClient() { DefaultRequestHeaders = { { "token", Globals.LoggedInUser.token } } })
             {
                 var res = await client.PostAsync(uri, null);
-                var mm = await res.Content.ReadAsStringAsync();
-                return JsonConvert.DeserializeObject<List<StrikeInstrumentCategory>>(mm);
+                var reply = await res.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<List<StrikeInstrumentCategory>>(reply);
             }
         }
         /// <summary>
@@ -265,11 +265,11 @@ namespace TellaLor.Operations
         public async Task<List<StrikeInstruments>> GetInstruments(int catID)
         {
             var uri = baseUrl + "/fjapps/strike/getinstrumentsv2";
-            var hhh = new
+            var request = new
             {
                 catID = catID
             };
-            var json = JsonConvert.SerializeObject(hhh);
+            var json = JsonConvert.SerializeObject(request);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             using (var client = new HttpClient() { DefaultRequestHeaders = { { "token", Globals.LoggedInUser.token }, { "profileID", Globals.CurrentProfileID.ToString() } } })
             {
@@ -350,11 +350,11 @@ namespace TellaLor.Operations
             try
             {
                 var uri = baseUrl + "/fjapps/strike/getData";
-                var hhh = new
+                var request = new
                 {
                     code = code
                 };
-                var json = JsonConvert.SerializeObject(hhh);
+                var json = JsonConvert.SerializeObject(request);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 using (var client = new HttpClient() { DefaultRequestHeaders = { { "token", Globals.LoggedInUser.token } } })
                 {
