@@ -97,7 +97,7 @@ namespace TellaLor.Pages
                 // Example: an entry of 4 calls playergreen.Play four times from Parallel.For.
                 if (c > 0)
                 {
-                    var result = Parallel.For(0, c, i =>
+                    Parallel.For(0, c, i =>
                     {
                         playergreen.Play();
                     });
@@ -105,7 +105,7 @@ namespace TellaLor.Pages
                 // A zero entry plays nothing but still advances index.
                 if (c < 0)
                 {
-                    var result = Parallel.For(0, (c * -1), i =>
+                    Parallel.For(0, (c * -1), i =>
                     {
                         playerred.Play();
                     });
@@ -785,7 +785,6 @@ namespace TellaLor.Pages
                                     // KeyNotFoundException, which this catch logs.
                                     var idx = GetSoundIndex(item.g);
 
-                                    var test = Ups[instrument.UserSelection.pingsound + "_" + idx.ToString()];
                                     audioEngine.PlaySound(Ups[instrument.UserSelection.pingsound + "_" + idx.ToString()]);
 
                                 }

@@ -389,7 +389,7 @@ namespace TellaLor.Pages
                     UserControl_Loaded(null,null);
                     strikeScore = new StrikeScore(this.CodeID);
                     Window wind = GetPopupWindow(this.CodeID);
-                    if(this.Instrument != null && this.Instrument != null)
+                    if(this.Instrument != null)
                     {
                         this.Instrument.ScoreInfo = null;
                     }
@@ -652,7 +652,6 @@ namespace TellaLor.Pages
         {
             Active.IsChecked = false;
             Active_Click(null, null); 
-            var window = Window.GetWindow(this);
             if (IsPopupMode)
             {
                 Globals.MainPage.ReloadCurrentTab();
@@ -760,7 +759,6 @@ namespace TellaLor.Pages
             try
             {
                 await UpdateInstrument(true);
-                var hypermodeChecked = tgHyperMode.IsChecked.GetValueOrDefault();
             }
             catch (Exception ex)
             {
