@@ -278,14 +278,14 @@ namespace TellaLor.Pages
                     .Where(x => x.UserSelection != null && x.UserSelection.active)
                     .ToList();
 
-                StickyLayout SLO = new StickyLayout();
+                StickyLayout layout = new StickyLayout();
 
                 foreach (var item in Globals.ActiveInstruments)
                 {
                     if (item.UserSelection != null && item.UserSelection.active)
                     {
                         AddSeries(item);
-                        SLO.Windows.Add(new StickyLayoutWindow(item.Code)
+                        layout.Windows.Add(new StickyLayoutWindow(item.Code)
                         {
                             ConnectionLeftId = item.UserSelection.leftwindowid,
                             ConnectionTopId = item.UserSelection.topwindowid,
@@ -306,7 +306,7 @@ namespace TellaLor.Pages
 
                 // Runs after all popups are added, so the layout can refer to every window by its
                 // code.
-                StickyWindowService.Instance.LoadLayout(SLO);
+                StickyWindowService.Instance.LoadLayout(layout);
             }
             catch (Exception ex)
             {
@@ -835,13 +835,13 @@ namespace TellaLor.Pages
                 // 200ms". The value is reset so the checker sees no ping waiting.
                 if (result != null && result.M == "pongSent" && result.A[0] == "\"MainWindow\"")
                 {
-                    TimeSpan disp = DateTime.UtcNow - RefreshDate;
+                    TimeSpan elapsed = DateTime.UtcNow - RefreshDate;
                     RefreshDate = DateTime.MinValue;
-                    var pingMils = disp.TotalMilliseconds;
+                    var pingMils = elapsed.TotalMilliseconds;
                     pingMils = pingMils - (pingMils * .2);
                     // Happens only when elapsed time is negative, so the raw value is shown
                     // instead.
-                    if (pingMils < 0) pingMils = disp.TotalMilliseconds;
+                    if (pingMils < 0) pingMils = elapsed.TotalMilliseconds;
 
                     VM.PingStatus = String.Format("Ping {0}ms", Math.Ceiling(pingMils));
 
@@ -1013,11 +1013,11 @@ namespace TellaLor.Pages
             {
 
             Random rnd = new Random();
-            var test = Globals.ActiveInstruments.Where(x => x.IsEnabled).ToList();
-            if (test.Count == 0)
+            var enabled = Globals.ActiveInstruments.Where(x => x.IsEnabled).ToList();
+            if (enabled.Count == 0)
                 return;
-            var itemIndex = rnd.Next(0, test.Count);
-            var item = test[itemIndex];
+            var itemIndex = rnd.Next(0, enabled.Count);
+            var item = enabled[itemIndex];
 
             var score = rnd.Next(-15, 15);
             String json = string.Empty;
